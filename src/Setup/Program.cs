@@ -63,7 +63,7 @@ static class Program
             {
                 string localApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 if (string.IsNullOrWhiteSpace(localApp)) throw new IOException("Local application data is unavailable.");
-                string installRoot = ClientUpdate.SafePath(localApp, "LORVITOR/DaltaTiaStandalone");
+                string installRoot = ClientUpdate.SafePath(localApp, InstallPackage.InstallLocation);
                 // Runs off the UI thread so the marquee keeps animating and the window stays
                 // responsive.
                 string client = await Task.Run(() => InstallPackage.Prepare(installRoot));

@@ -24,7 +24,7 @@ internal static class ArtifactSignature
 	internal static void Verify(Stream artifact, string fileName, Stream signature)
 	{
 		using var key = ECDsa.Create();
-		key.ImportSubjectPublicKeyInfo(Convert.FromBase64String("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEHJ9mj1BKb6cxnzp1CCfR9hbNZu2/0vr94DuP6vmGr3fyXX6P/2T9FXitB1Uc2g/JWLoy3d9w9A2hEJWAe/rUHQ=="), out _);
+		key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(UpdatePublicKey.Value), out _);
 		var bytes = new byte[64];
 		// Only the fixed 64-byte r||s form that VerifyData expects by default is accepted.
 		if (signature.Length != bytes.Length)
