@@ -60,6 +60,16 @@ public sealed class UpdateTests
 		return file;
 	}
 
+	/// <summary>
+	/// The state before an update of textures/map.png from "old" that added textures/icon.png.
+	/// </summary>
+	private static void AssertRestored(string root)
+	{
+		Assert.Equal("old", File.ReadAllText(Path.Combine(root, "textures/map.png")));
+		Assert.False(File.Exists(Path.Combine(root, "textures/icon.png")));
+		Assert.False(ClientUpdate.HasPendingRecovery(root));
+	}
+
 	[Fact]
 	public async Task UpdaterInstallsANewerReleaseFromTheFeed()
 	{
@@ -170,9 +180,7 @@ public sealed class UpdateTests
 		Directory.CreateDirectory(Path.Combine(root, ClientUpdate.VersionFile + ".tmp"));
 		UpdateRelease release = new(2, [Stage(root, "textures/map.png", "new"), Stage(root, "textures/icon.png", "icon")]);
 		Assert.ThrowsAny<Exception>(() => ClientUpdate.Apply(root, release));
-		Assert.Equal("old", File.ReadAllText(Path.Combine(root, "textures/map.png")));
-		Assert.False(File.Exists(Path.Combine(root, "textures/icon.png")));
-		Assert.False(ClientUpdate.HasPendingRecovery(root));
+		AssertRestored(root);
 		Assert.Equal(1, ClientUpdate.Version(root));
 	}
 
@@ -190,9 +198,7 @@ public sealed class UpdateTests
 
 		Assert.True(ClientUpdate.HasPendingRecovery(root));
 		ClientUpdate.Recover(root);
-		Assert.Equal("old", File.ReadAllText(Path.Combine(root, "textures/map.png")));
-		Assert.False(File.Exists(Path.Combine(root, "textures/icon.png")));
-		Assert.False(ClientUpdate.HasPendingRecovery(root));
+		AssertRestored(root);
 	}
 
 	[Fact]
