@@ -173,14 +173,14 @@ internal static class ClientUpdate
 		// Windows.
 		if (release.Version <= 0
 			|| release.Files == null
-			|| release.Files.Length >= 1 is false
+			|| release.Files.Length == 0
 			|| release.Files.Length > 512
 			|| release.Files.Any(file => file == null
 				|| !IsManaged(file.Path)
 				|| file.Size < 0
 				|| file.Size > MaxFileSize
 				|| file.Sha256?.Length != 64
-				|| file.Sha256.All(char.IsAsciiHexDigitLower) is false)
+				|| !file.Sha256.All(char.IsAsciiHexDigitLower))
 			|| release.Files.Select(file => file.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count()
 				!= release.Files.Length)
 		{
