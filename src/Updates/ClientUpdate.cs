@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Linq;
 
@@ -159,13 +160,13 @@ internal static class ClientUpdate
 		}
 		var signed = JsonSerializer.Deserialize<SignedRelease>(envelope, Json) ?? throw new InvalidDataException("Empty manifest.");
 		var payload = Convert.FromBase64String(signed.Payload);
-		using var key = System.Security.Cryptography.ECDsa.Create();
+		using var key = ECDsa.Create();
 		key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
 		// The signature covers the decoded payload bytes, and only those bytes are parsed into the
 		// release.
-		if (!key.VerifyData(payload, Convert.FromBase64String(signed.Signature), System.Security.Cryptography.HashAlgorithmName.SHA256))
+		if (!key.VerifyData(payload, Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256))
 		{
-			throw new System.Security.Cryptography.CryptographicException("Invalid update signature.");
+			throw new CryptographicException("Invalid update signature.");
 		}
 		var release = JsonSerializer.Deserialize<UpdateRelease>(payload, Json) ?? throw new InvalidDataException("Empty release.");
 		// A release needs a positive version and 1 to 512 managed files. Each file is 0 to 128 MiB
@@ -210,7 +211,7 @@ internal static class ClientUpdate
 	internal static string Hash(string path)
 	{
 		using var stream = File.OpenRead(path);
-		return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream));
+		return Convert.ToHexStringLower(SHA256.HashData(stream));
 	}
 
 	internal static bool Matches(string path, UpdateFile file)
@@ -260,7 +261,7 @@ internal static class ClientUpdate
 		// verified content.
 		if (!Matches(temp, file))
 		{
-			throw new System.Security.Cryptography.CryptographicException("Update file hash does not match.");
+			throw new CryptographicException("Update file hash does not match.");
 		}
 		File.Move(temp, path, true);
 	}
