@@ -72,7 +72,7 @@ static class Program
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetDirectoryName(client)!
                 };
-                using Process __ = Process.Start(start)
+                using Process process = Process.Start(start)
                     ?? throw new IOException("The DaltaTia client did not start.");
                 result = 0;
             }
