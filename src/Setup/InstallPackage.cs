@@ -12,7 +12,7 @@ internal static class InstallPackage
 	private const long MaxExpansion = 256L * 1024 * 1024;
 	private const string ArchiveName = "LorvitorScope-Protected.zip";
 	private const string ClientFolder = "LorvitorScope";
-	private const string Executable = ClientFolder + "/" + "LorvitorScope.exe";
+	private const string Executable = ClientFolder + "/LorvitorScope.exe";
 
 	private static void Extract(ZipArchiveEntry entry, string path)
 	{
