@@ -1,7 +1,6 @@
 using Lorvitor.Updates;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Linq;
 
 namespace Lorvitor.Setup;
 
